@@ -6,7 +6,7 @@ using System.Collections;
 using BepInEx.Configuration;
 
 [BepInPlugin("Xero.betaenergycrystals", "Beta Energy Crystals", "1.7.0")]
-public class Plugin : BaseUnityPlugin
+public partial class Plugin : BaseUnityPlugin
 {
     public static Plugin Instance { get; private set; }
     private readonly Harmony harmony = new Harmony("Xero.betaenergycrystals");
@@ -44,10 +44,17 @@ public class Plugin : BaseUnityPlugin
             // wait. A disable during the wait still lets one more refill run.
             yield return new WaitForSeconds(resetIntervalSeconds.Value);
             var stations = Object.FindObjectsByType<ChargingStation>(FindObjectsSortMode.None);
+
+            // activar flag temporal
+            forceMaxCharge = true;
+
             foreach (var station in stations)
             {
                 SetFullCharge(station);
             }
+
+            // apagar flag
+            forceMaxCharge = false;
         }
     }
 
@@ -105,7 +112,7 @@ class ChargingStationPatches
 }
 
 [HarmonyPatch(typeof(ChargingStation))]
-class ChargingStationUpdatePatch
+partial class ChargingStationUpdatePatch
 {
     [HarmonyPostfix]
     [HarmonyPatch("Update")]
@@ -164,7 +171,7 @@ class PreventShutdownPatch
 }
 
 [HarmonyPatch(typeof(ChargingStation))]
-class PreventCrystalDestructionPatch
+partial class PreventCrystalDestructionPatch
 {
     [HarmonyPrefix]
     [HarmonyPatch("DestroyCrystal")]
